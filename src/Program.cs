@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
+using System.Globalization;
 
 namespace FitWeightsApp
 {
@@ -89,9 +90,8 @@ namespace FitWeightsApp
                 }
                 string question = row[0];
                 string option = row[1];
-                // Uses the current culture, so a decimal separator that differs from the culture's
-                // makes parsing throw or misread the share.
-                double constraint = double.Parse(row[2]);
+                // The share is read with the invariant culture, so "0.5" means one half everywhere.
+                double constraint = double.Parse(row[2], CultureInfo.InvariantCulture);
                 string label = question + "_" + option;
                 constraints[label] = constraint;
                 if (!questionOptions.ContainsKey(question))
@@ -189,8 +189,8 @@ namespace FitWeightsApp
             sb.AppendLine(string.Join(sep, header)+sep+"weight");
             for (int row_index = 0; row_index < rows.Length; row_index++)
             {
-                // The weight is written with the current culture's number format.
-                sb.AppendLine(string.Join(sep, rows[row_index]) + sep + weights[row_index]);
+                // The weight is written with the invariant culture, so a "," separator stays a separator.
+                sb.AppendLine(string.Join(sep, rows[row_index]) + sep + weights[row_index].ToString(CultureInfo.InvariantCulture));
             }
             File.WriteAllText(dataFileName+"_out.csv", sb.ToString());
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -45,26 +46,37 @@ namespace FitWeightsApp.Tests
 
         const string Shares = "sex m 0.5\nsex f 0.5\nage young 0.4\nage old 0.6\n";
 
-        [Fact]
-        public void FitsAndWritesWeightsAndPrintsReport()
+        [Theory]
+        [InlineData("en-US", ";")]
+        [InlineData("de-DE", ",")]
+        public void FitsAndWritesWeightsAndPrintsReport(string culture, string sep)
         {
             string[] rows = {
                 "id;sex_m;sex_f;age_young;age_old",
                 "1;1;0;1;0", "2;1;0;1;0", "3;1;0;0;1", "4;0;1;1;0",
                 "5;0;1;0;1", "6;0;1;0;1", "7;0;0;0;0", "8;0;0;0;0",
             };
-            string name = Write(string.Join("\n", rows) + "\n", Shares);
-
-            string report = Run(name, ";");
+            string name = Write(string.Join("\n", rows).Replace(";", sep) + "\n", Shares);
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            string report;
+            try
+            {
+                report = Run(name, sep);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
 
             Assert.Equal(new[] {
                 "id;sex_m;sex_f;age_young;age_old;weight",
                 "1;1;0;1;0;0.8", "2;1;0;1;0;0.8", "3;1;0;0;1;2.4", "4;0;1;1;0;1.6",
                 "5;0;1;0;1;1.2", "6;0;1;0;1;1.2", "7;0;0;0;0;1", "8;0;0;0;0;1",
-            }, File.ReadAllLines(name + "_out.csv"));
+            }, Array.ConvertAll(File.ReadAllLines(name + "_out.csv"), line => line.Replace(sep, ";")));
             Assert.Contains("Loaded 8 rows.", report);
             Assert.Contains("Loaded 4 constraints for 2 questions.", report);
-            Assert.Contains("sex_m\t0.375", report);
+            Assert.Contains("sex_m\t" + 0.375.ToString(new CultureInfo(culture)), report);
             Assert.Contains("sex_f_age_old\t2", report);
             Assert.Contains("Total\t8", report);
         }
