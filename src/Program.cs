@@ -162,9 +162,9 @@ namespace FitWeightsApp
                 // compute proportion for combination
                 double actual = ((double)combinationCounts[combinationString])/ rows.Length;
                 // Rows that do not have exactly one selected option per question would get no
-                // target product, so they keep weight 1. This count also matches a row that picks
-                // two options in one question and none in another.
-                if (combination.Count() != questionOptions.Count)
+                // target product, so they keep weight 1. Each question is counted on its own, so a
+                // row that picks two options in one question and none in another keeps 1 too.
+                if (questionOptions.Keys.Any(question => questionOptions[question].Count(option => combination.Contains(question + "_" + option)) != 1))
                 {
                     weights[row_index] = 1.0;
                 } else

@@ -54,7 +54,7 @@ namespace FitWeightsApp.Tests
             string[] rows = {
                 "id;sex_m;sex_f;age_young;age_old",
                 "1;1;0;1;0", "2;1;0;1;0", "3;1;0;0;1", "4;0;1;1;0",
-                "5;0;1;0;1", "6;0;1;0;1", "7;0;0;0;0", "8;0;0;0;0",
+                "5;0;1;0;1", "6;0;1;0;1", "7;0;0;0;0", "8;1;1;0;0",
             };
             string name = Write(string.Join("\n", rows).Replace(";", sep) + "\n", Shares);
             CultureInfo before = CultureInfo.CurrentCulture;
@@ -72,11 +72,11 @@ namespace FitWeightsApp.Tests
             Assert.Equal(new[] {
                 "id;sex_m;sex_f;age_young;age_old;weight",
                 "1;1;0;1;0;0.8", "2;1;0;1;0;0.8", "3;1;0;0;1;2.4", "4;0;1;1;0;1.6",
-                "5;0;1;0;1;1.2", "6;0;1;0;1;1.2", "7;0;0;0;0;1", "8;0;0;0;0;1",
+                "5;0;1;0;1;1.2", "6;0;1;0;1;1.2", "7;0;0;0;0;1", "8;1;1;0;0;1",
             }, Array.ConvertAll(File.ReadAllLines(name + "_out.csv"), line => line.Replace(sep, ";")));
             Assert.Contains("Loaded 8 rows.", report);
             Assert.Contains("Loaded 4 constraints for 2 questions.", report);
-            Assert.Contains("sex_m\t" + 0.375.ToString(new CultureInfo(culture)), report);
+            Assert.Contains("age_young\t" + 0.375.ToString(new CultureInfo(culture)), report);
             Assert.Contains("sex_f_age_old\t2", report);
             Assert.Contains("Total\t8", report);
         }
