@@ -15,7 +15,7 @@ namespace FitWeightsApp
         /// key. Every label must be a header column, and the constraints loop checks this before
         /// any call.
         /// </summary>
-        static string[] GetOptionCombinationString(Dictionary<string, List<string>> questionOptions, Dictionary<string,int> labelIndices, string[] row)
+        static string[] GetOptionCombination(Dictionary<string, List<string>> questionOptions, Dictionary<string,int> labelIndices, string[] row)
         {
             List<string> questionOptionList = new List<string>();
             foreach (string question in questionOptions.Keys)
@@ -134,7 +134,7 @@ namespace FitWeightsApp
             Dictionary<string, int> combinationCounts = new Dictionary<string, int>();
             for (int row_index =0; row_index < rows.Length; row_index++)
             {
-                string[] combination = GetOptionCombinationString(questionOptions, headerIndices, rows[row_index]);
+                string[] combination = GetOptionCombination(questionOptions, headerIndices, rows[row_index]);
                 string combinationString = string.Join("_", combination);
                 if (!combinationCounts.ContainsKey(combinationString))
                 {
@@ -157,7 +157,7 @@ namespace FitWeightsApp
             double[] weights = new double[rows.Length];
             for (int row_index = 0; row_index < rows.Length; row_index++)
             {
-                string[] combination = GetOptionCombinationString(questionOptions, headerIndices, rows[row_index]);
+                string[] combination = GetOptionCombination(questionOptions, headerIndices, rows[row_index]);
                 string combinationString = string.Join("_", combination);
                 // compute proportion for combination
                 double actual = ((double)combinationCounts[combinationString])/ rows.Length;
