@@ -66,7 +66,7 @@ namespace FitWeightsApp
 
             for (int row_index = 1; row_index < dataLines.Count(); row_index++)
             {
-                rows[row_index - 1] = dataLines[row_index].Split(sep).ToArray();
+                rows[row_index - 1] = dataLines[row_index].Split(sep);
             }
             Console.WriteLine("Loaded " + rows.Length + " rows.");
             string constraintsFilePath = dataFileName + ".txt";
